@@ -56,6 +56,7 @@ internal class Downloader : WebClient {
 
 internal static class Api {
 	public static string Endpoint =
+		Environment.GetEnvironmentVariable("DRARAREX_ENDPOINT") ??
 		"https://203.0.113.50";
 
 	public static byte[] Get(string path) {

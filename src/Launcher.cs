@@ -242,7 +242,7 @@ return false;
     static string Target(string root,string rel)
     {
         // The trailing separator stops "C:\Game2\x" from passing as inside "C:\Game".
-        var root2=Path.GetFullPath(root).TrimEnd('\\')+"\\";var path=Path.GetFullPath(Path.Combine(root2,rel.Replace('/',Path.DirectorySeparatorChar)));
+        var root2=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;var path=Path.GetFullPath(Path.Combine(root2,rel.Replace('/',Path.DirectorySeparatorChar)));
         if(!path.StartsWith(root2,StringComparison.OrdinalIgnoreCase))throw new Exception("更新路径不正确。");
         for(var p=Path.GetDirectoryName(path);p!=null&&p.Length>=root2.Length;p=Path.GetDirectoryName(p))
             if(Directory.Exists(p)&&(File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0)throw new Exception("更新目录包含链接，请使用普通客户端目录。");
@@ -418,7 +418,7 @@ return false;
         foreach(var f in manifest.obsolete_files){var path=LegacyPath(root,f.path);if(File.Exists(path)&&Same(path,f)&&!found.Contains(path))found.Add(path);}
         if(found.Count==0)return;
         if(GameRunning(root))throw new IOException("发现旧项目补丁，请退出这个目录的全部游戏窗口，再点击更新清理。");
-        var prefix=Path.GetFullPath(root).TrimEnd('\\')+"\\";
+        var prefix=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
         var backup=Target(root,"肝儿帝登录器备份/旧补丁-"+DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
         var record=Target(backup,"记录.txt");Directory.CreateDirectory(Path.GetDirectoryName(record));
         var moved=new Dictionary<string,string>();
@@ -428,7 +428,7 @@ return false;
             {
                 // Re-checks right before each move that the file still resolves the same and still
                 // matches. If not, everything moved so far is put back.
-                var rel=path.Substring(prefix.Length).Replace('\\','/');if(Target(root,rel)!=path||!manifest.obsolete_files.Any(f=>LegacyPath(root,f.path)==path&&Same(path,f)))throw new IOException("旧补丁在清理前发生变化，请重试。");
+                var rel=path.Substring(prefix.Length).Replace(Path.DirectorySeparatorChar,'/');if(Target(root,rel)!=path||!manifest.obsolete_files.Any(f=>LegacyPath(root,f.path)==path&&Same(path,f)))throw new IOException("旧补丁在清理前发生变化，请重试。");
                 string old=Target(backup,rel);Directory.CreateDirectory(Path.GetDirectoryName(old));File.Move(path,old);moved.Add(path,old);
             }
             // The record is written only after all moves. If writing it fails, the moves are
@@ -551,11 +551,11 @@ return false;
     [STAThread]static int Main(string[] args)
     {
         ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
-        // Any request whose host is not the one named here, or that is not an HttpWebRequest, is
+        // Any request whose host is not Api.Endpoint's host, or that is not an HttpWebRequest, is
         // refused. For that host, the certificate is accepted on its SHA-256 match alone, whatever
         // errors are reported.
         ServicePointManager.ServerCertificateValidationCallback=delegate(object sender,X509Certificate certificate,X509Chain chain,System.Net.Security.SslPolicyErrors errors)
-        {var request=sender as HttpWebRequest;if(request==null||request.RequestUri.Host!="203.0.113.10"||certificate==null)return false;
+        {var request=sender as HttpWebRequest;if(request==null||request.RequestUri.Host!=new Uri(Api.Endpoint).Host||certificate==null)return false;
             using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(certificate.GetRawCertData())).Replace("-","").ToLowerInvariant()=="9906fb9b4da4117ed8fe3bf0ded7d8652cf1a98a702ef636855c6b8f6fc5fbdd";
         };
         if(args.Length==5&&args[0]=="--test-file-update")
