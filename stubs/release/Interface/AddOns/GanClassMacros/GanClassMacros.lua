@@ -1,0 +1,2 @@
+-- Placeholder add-on of the release stand-in.
+GanClassMacros = { loaded = true }
