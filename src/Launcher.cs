@@ -541,7 +541,7 @@ return false;
             if(FileVersionInfo.GetVersionInfo(Path.Combine(root,"GanWoW.exe")).FilePrivatePart!=12340)throw new Exception("专用客户端版本校验失败，需要12340程序。");
             var info=new ProcessStartInfo(Path.Combine(root,"GanWoW.exe"));info.WorkingDirectory=root;info.UseShellExecute=true;Process.Start(info);
             Say("已通过12340兼容程序启动肝儿帝一区，原Wow.exe保留，可多开。");
-        }catch(Exception e){Say("未启动游戏："+(e is WebException ?"无法连接服务器，请检查网络或稍后重试。":e.Message));MessageBox.Show(log.Lines.LastOrDefault()??e.Message,"请检查后重试");}
+        }catch(Exception e){Say("未启动游戏："+(e is WebException ?"无法连接服务器，请检查网络或稍后重试。":e.Message));MessageBox.Show(log.Lines.LastOrDefault(x=>x.Length>0)??e.Message,"请检查后重试");}
         finally{busy=false;start.Enabled=signup.Enabled=true;progress.Style=ProgressBarStyle.Blocks;}
     }
     /// <summary>
