@@ -242,9 +242,9 @@ return false;
     static string Target(string root,string rel)
     {
         // The trailing separator stops "C:\Game2\x" from passing as inside "C:\Game".
-        var root2=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;var path=Path.GetFullPath(Path.Combine(root2,rel.Replace('/',Path.DirectorySeparatorChar)));
-        if(!path.StartsWith(root2,StringComparison.OrdinalIgnoreCase))throw new Exception("更新路径不正确。");
-        for(var p=Path.GetDirectoryName(path);p!=null&&p.Length>=root2.Length;p=Path.GetDirectoryName(p))
+        var prefix=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;var path=Path.GetFullPath(Path.Combine(prefix,rel.Replace('/',Path.DirectorySeparatorChar)));
+        if(!path.StartsWith(prefix,StringComparison.OrdinalIgnoreCase))throw new Exception("更新路径不正确。");
+        for(var p=Path.GetDirectoryName(path);p!=null&&p.Length>=prefix.Length;p=Path.GetDirectoryName(p))
             if(Directory.Exists(p)&&(File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0)throw new Exception("更新目录包含链接，请使用普通客户端目录。");
         if(File.Exists(path)&&(File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0)throw new Exception("更新文件不能为链接。");
         return path;
