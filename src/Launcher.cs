@@ -516,13 +516,13 @@ return false;
             File.WriteAllText(path,text,new UTF8Encoding(false));
         }
         var config=Target(root,"WTF/Config.wtf");
-        var text2=File.Exists(config)?File.ReadAllText(config):"";
+        var configText=File.Exists(config)?File.ReadAllText(config):"";
         if(File.Exists(config)&&!File.Exists(config+".gan-original"))File.Copy(config,config+".gan-original");
         // Removes every existing line for these keys, ignoring case, so each key appears once
         // after the append.
-        foreach(var key in new[]{"realmList","patchlist","realmName","checkAddonVersion"})text2=Regex.Replace(text2,"(?im)^SET "+key+"\\s+.*$","");
-        text2+="\r\nSET realmList \""+m.realm_host+"\"\r\nSET patchlist \""+m.realm_host+"\"\r\nSET realmName \""+m.realm_name+"\"\r\nSET checkAddonVersion \"0\"\r\n";
-        Directory.CreateDirectory(Path.GetDirectoryName(config));File.WriteAllText(config,text2,new UTF8Encoding(false));
+        foreach(var key in new[]{"realmList","patchlist","realmName","checkAddonVersion"})configText=Regex.Replace(configText,"(?im)^SET "+key+"\\s+.*$","");
+        configText+="\r\nSET realmList \""+m.realm_host+"\"\r\nSET patchlist \""+m.realm_host+"\"\r\nSET realmName \""+m.realm_name+"\"\r\nSET checkAddonVersion \"0\"\r\n";
+        Directory.CreateDirectory(Path.GetDirectoryName(config));File.WriteAllText(config,configText,new UTF8Encoding(false));
     }
     /// <summary>
     /// Runs in this order: verify the manifest, update, write the realm address. GanWoW.exe is
