@@ -30,7 +30,7 @@ internal class Registration : Form {
 
 		string[] labels = { "游戏账号", "游戏密码", "确认密码", "验证码" };
 		TextBox[] boxes = { user, pass, confirm, code };
-		for (int i = 0; i < 4; i++) {
+		for (int i = 0; i < boxes.Length; i++) {
 			Controls.Add(new Label {
 				Text = labels[i], Left = 28, Top = 30 + i * 57, Width = 95
 			});
