@@ -101,7 +101,7 @@ return false;
             }catch(InvalidDataException e)
             {if(File.Exists(cache))File.Delete(cache);last=e;}catch(IOException e){last=e;}
             // Waits 300 ms, then 600 ms, and does not wait after the third attempt.
-            if(attempt<2)System.Threading.Thread.Sleep(300*(attempt+1));
+            if(attempt<2)Thread.Sleep(300*(attempt+1));
         }
         throw new IOException("下载暂未完成，已保存进度，再次点击可继续。",last);
     }
