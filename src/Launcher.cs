@@ -113,10 +113,10 @@ return false;
     /// <summary>
     /// While busy is set, launching, choosing a folder and closing the window are all refused.
     /// </summary>
-    TextBox log=new TextBox();Button start=new Button(),signup=new Button();ComboBox realms=new ComboBox();ProgressBar progress=new ProgressBar();bool busy;
-    Label downloadStatus=new Label();
-    Label latest=new Label();
-    Label connection=new Label();Label news=new Label();
+    TextBox log=new TextBox();Button start,signup;ComboBox realms=new ComboBox();ProgressBar progress;bool busy;
+    Label downloadStatus;
+    Label latest;
+    Label connection;Label news;
     Panel announcement;
     /// <summary>
     /// Defaults to the launcher's own folder. The saved path below replaces it only when no Wow.exe
