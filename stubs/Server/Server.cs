@@ -77,10 +77,7 @@ static class Server {
 			addons = Directory.Exists(addons) ? Directory.GetDirectories(addons).Select(Path.GetFileName).ToArray() : new string[0],
 			obsolete_files = old != null ? Entries(old) : null
 		};
-		using (MemoryStream stream = new MemoryStream()) {
-			new DataContractJsonSerializer(typeof(ReleaseManifest)).WriteObject(stream, m);
-			manifest = stream.ToArray();
-		}
+		manifest = Json(m);
 		signature = Sign(manifest);
 	}
 
